@@ -1,0 +1,15 @@
+namespace ConvertLib
+{
+    public enum TRANSCODER_PROFILE_TYPE
+    {
+        HIGH,
+        MEDIUM,
+        LOW,
+    }
+
+    public enum TRANSCODER_MEDIA_TYPE_T
+    {
+        VIDEO,
+        AUDIO,
+    }
+}
