@@ -24,6 +24,14 @@ namespace DllTranscoderWrapper
             // No channel is open yet, so the first InputMedia runs Create.
             IsDestroyed = true;
 
+            // The CPU sampling is shared by all instances; the first one starts it.
+            if (measureCpuUsageTimer == null)
+            {
+                perfCounterCPU = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+                measureCpuUsageTimer = new System.Timers.Timer(1000);
+                measureCpuUsageTimer.Elapsed += measureCpuUsageTimer_Elapsed;
+                measureCpuUsageTimer.Start();
+            }
         }
 
         /*

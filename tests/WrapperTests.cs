@@ -115,4 +115,31 @@ public class WrapperTests : IDisposable
         media.m_lstFrame.Add(null);
         Assert.Equal(-1, NewWrapper(new List<VideoFrame>()).InputMedia(media, TRANSCODER_PROFILE_TYPE.LOW));
     }
+
+    [Fact]
+    public void AdmissionFollowsTheLimits()
+    {
+        Wrapper wrapper = NewWrapper(new List<VideoFrame>());
+        Assert.True(wrapper.IsAvailable(1000, 1000));
+        Assert.False(wrapper.IsSkipTranscoding());
+        Assert.False(wrapper.IsAvailable(0, 1000));
+        Assert.True(wrapper.IsSkipTranscoding());
+        Assert.False(wrapper.IsAvailable(1000, 0));
+    }
+
+    [Fact]
+    public void AdmissionAveragesOverTwoLiveChannels()
+    {
+        byte[] video = MakeVideo("176x144", "-c:v libx264 -f h264");
+        List<VideoFrame> first = new List<VideoFrame>(), second = new List<VideoFrame>();
+        Wrapper wrapper = NewWrapper(first);
+        Feed(wrapper, video, 176, 144, CODEC_TYPE.CODEC_TYPE_H264, Guid.NewGuid());
+        Feed(NewWrapper(second), video, 176, 144, CODEC_TYPE.CODEC_TYPE_H264, Guid.NewGuid());
+        WaitFor(first, 1);
+        WaitFor(second, 1);
+
+        // CPU and its average are each at most 100 percent.
+        Assert.True(wrapper.IsAvailable(201, 1000));
+        Assert.False(wrapper.IsAvailable(1000, 0));
+    }
 }
