@@ -142,4 +142,44 @@ public class WrapperTests : IDisposable
         Assert.True(wrapper.IsAvailable(201, 1000));
         Assert.False(wrapper.IsAvailable(1000, 0));
     }
+
+    [Fact]
+    public void DestroyThenInputMediaOpensANewChannel()
+    {
+        byte[] video = MakeVideo("176x144", "-c:v libx264 -f h264");
+        List<VideoFrame> received = new List<VideoFrame>();
+        Wrapper wrapper = NewWrapper(received);
+        Feed(wrapper, video, 176, 144, CODEC_TYPE.CODEC_TYPE_H264, Guid.NewGuid());
+        WaitFor(received, 1);
+
+        // The threads leave their loops, so Destroy joins them without waiting out Join(1000).
+        Stopwatch watch = Stopwatch.StartNew();
+        Assert.Equal(0, wrapper.Destroy());
+        Assert.True(watch.ElapsedMilliseconds < 1000, watch.ElapsedMilliseconds + " ms");
+        Assert.Equal(0, wrapper.Destroy());
+
+        lock (received)
+            received.Clear();
+        Feed(wrapper, video, 176, 144, CODEC_TYPE.CODEC_TYPE_H264, Guid.NewGuid());
+        WaitFor(received, 1);
+        Assert.Equal(FRAME_TYPE.FRAME_TYPE_I, received[0].m_eFrameType);
+    }
+
+    [Fact]
+    public void ChannelLogLinesCarryTheUid()
+    {
+        Guid uuid = Guid.NewGuid();
+        TextWriter console = Console.Out;
+        StringWriter log = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(log));
+        try
+        {
+            Feed(NewWrapper(new List<VideoFrame>()), MakeVideo("176x144", "-c:v libx264 -f h264"), 176, 144, CODEC_TYPE.CODEC_TYPE_H264, uuid);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Contains("[STX][UID:" + uuid + "] started", log.ToString());
+    }
 }
