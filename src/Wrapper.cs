@@ -506,154 +506,152 @@ namespace DllTranscoderWrapper
          */
         unsafe private int Create(MediaObj MedObj, TRANSCODER_PROFILE_TYPE quality)
         {
-            // Every return path below must call Monitor.Exit. An exception thrown inside this
-            // method leaves STXLock held.
+            // The finally block lets go of STXLock on every return and on an exception.
             Monitor.Enter(STXLock);
-
-            // Only the first frame of the MediaObj decides the media type and supplies the
-            // decoder's initial parameters.
-            if (null == MedObj.m_lstFrame[0])
+            try
             {
-                LogLib.LogManager.TCOutputDebugString(String.Format("****** [STX Error] : Frame = NULL"));
+                // Only the first frame of the MediaObj decides the media type and supplies the
+                // decoder's initial parameters.
+                if (null == MedObj.m_lstFrame[0])
+                {
+                    LogLib.LogManager.TCOutputDebugString(String.Format("****** [STX Error] : Frame = NULL"));
+                    return -1;
+                }
+
+                if (MedObj.m_lstFrame[0].GetType() == typeof(VideoFrame))
+                {
+                    //[Step #1] 코덱 생성 
+                    //1 비디오 코덱 생성 -> 비디오 ID 리턴 
+
+                    VideoFrame templocVideoFrame = (VideoFrame)MedObj.m_lstFrame[0];
+
+
+                    m_VideoQuality = quality;
+
+                    // Portrait input, with height greater than width, selects the vertical output
+                    // layout.
+                    bool bIsVertical = (templocVideoFrame.m_nWidth < templocVideoFrame.m_nHeight ? true : false);
+
+                    // A new channel is opened only when none exists and the object is marked
+                    // destroyed, so a repeated Create reuses the handle.
+                    if (m_TxVideoHandle == null && IsDestroyed == true)
+                    {
+                        m_TxVideoHandle = ChannelCreate(TRANSCODER_MEDIA_TYPE_T.VIDEO);
+                        LogLib.LogManager.TCOutputDebugString("---------- STX Create Handle : " + (IntPtr)m_TxVideoHandle + "  ManagedThreadID : " + Thread.CurrentThread.ManagedThreadId);
+                    }
+
+                    if (m_VideoDecoderHandle == null)
+                    {
+                        DEC_TYPE tempDecType = GetDecLibVideoCodecType(templocVideoFrame.m_nCodecType);
+
+                        // The first frame's bytes are copied into a native buffer and passed to the
+                        // decoder as extra data.
+                        byte* pVideoExtraData = (byte*)Module1.abi((uint)templocVideoFrame.nLength);
+                        Marshal.Copy(templocVideoFrame.m_btFrame, 0, new IntPtr(pVideoExtraData), templocVideoFrame.nLength);
+
+
+                        // 추가된 인자(m_nFourCC) 넘겨 줌.
+                        m_VideoDecoderHandle = Module1.DEC_CreateVideo(tempDecType // eDecType
+                                                                       , templocVideoFrame.m_nWidth
+                                                                       , templocVideoFrame.m_nHeight
+                                                                       , (int)m_nFourCC
+                                                                       , pVideoExtraData
+                                                                       , templocVideoFrame.nLength);
+                    }
+
+                    //[Step #2] 채널에 넘겨줄 input 포멧을 우선 정의 한다.
+                    SetInputVideoParams(templocVideoFrame);
+
+                    //[Step #3] 출력 포멧(resolution, codec type, bitrate, fps, gop 등등..)을 확인 한다.
+                    LoadOutputParams(m_VideoQuality, m_inputConfiguration, bIsVertical);
+
+                    //[Step #4] 확인된 포멧을 채널에 Setting 한다.
+                    if (0 < SetInputParameter(m_TxVideoHandle))
+                    {
+                        LogLib.LogManager.TCOutputDebugString("****** [STX Error]: Occured in Transcoder [SetInputParameter API]. ******");
+                        return -1;
+                    }
+
+                    if (0 < SetOutputParameter(m_TxVideoHandle))
+                    {
+                        return -1;
+                    }
+
+                    //[Step #5] Encoder Setting(EDC library 직접 이용)
+                    if (null == m_VideoEncoderHandle)
+                    {
+                        int bRCLookAheadUsedI = 0;
+                        int bRCLookAheadUsedP = 0;
+
+                        // p8
+                        switch (((_OutputConfigure_*)m_outputConfiguration)->bRCLookAheadUsedI)
+                        {
+                            case 0:
+                                bRCLookAheadUsedI = 0;
+                                break;
+                            case 1:
+                                bRCLookAheadUsedI = 1;
+                                break;
+                            default:
+                                bRCLookAheadUsedI = 0;
+                                break;
+                        }
+
+                          // p8
+                        switch (((_OutputConfigure_*)m_outputConfiguration)->bRCLookAheadUsedP)
+                        {
+                            case 0:
+                                bRCLookAheadUsedP = 0;
+                                break;
+                            case 1:
+                                bRCLookAheadUsedP = 1;
+                                break;
+                            default:
+                                bRCLookAheadUsedP = 0;
+                                break;
+                        }
+
+
+                        // p8
+                        m_VideoEncoderHandle = Module1.XnsH264VideoEncoder_Create(((_OutputConfigure_*)m_outputConfiguration)->nWidth
+                                                                                  , ((_OutputConfigure_*)m_outputConfiguration)->nHeight
+                                                                                  , (((_OutputConfigure_*)m_outputConfiguration)->nBitRate * 1024) //kb 데이터 입력 시스템이 바침.
+                                                                                  , bRCLookAheadUsedP  // Rate Control lookahead used 1-used, 0-not used
+                                                                                  , ((_OutputConfigure_*)m_outputConfiguration)->nFrameRate
+                                                                                  , ((_OutputConfigure_*)m_outputConfiguration)->nGopSize
+                                                                                  , ToEecLibH264ProfileType((TRANSCODER_PROFILE)(((_OutputConfigure_*)m_outputConfiguration)->eH264Profile))
+                                                                                  , bRCLookAheadUsedI);
+                    }
+
+                    //[Step #6] 이렇게 설정된 Input과 Output 포멧에 따라 Setting 된
+                    //STX_Transcoder Library에 알려준다.
+                    if (0 < TranscoderInit(m_TxVideoHandle))
+                    {
+                        return -1;
+                    }
+
+                    if (0 < TranscoderStart(m_TxVideoHandle))
+                    {
+                        return -1;
+                    }
+
+                    // Create decoding thread
+                    m_bVideoDecodingThread = true;
+                    Thread t = new Thread(DecodingThreadFunc);
+                    VideoResizeThread = t;
+                    t.Start();
+                }
+
+                // Reached even for non-video frames, where nothing was created, so audio input also
+                // clears IsDestroyed.
+                IsDestroyed = false;
+
+                return 0;
+            }
+            finally
+            {
                 Monitor.Exit(STXLock);
-                return -1;
             }
-
-            if (MedObj.m_lstFrame[0].GetType() == typeof(VideoFrame))
-            {
-                //[Step #1] 코덱 생성 
-                //1 비디오 코덱 생성 -> 비디오 ID 리턴 
-
-                VideoFrame templocVideoFrame = (VideoFrame)MedObj.m_lstFrame[0];
-
-
-                m_VideoQuality = quality;
-
-                // Portrait input, with height greater than width, selects the vertical output
-                // layout.
-                bool bIsVertical = (templocVideoFrame.m_nWidth < templocVideoFrame.m_nHeight ? true : false);
-
-                // A new channel is opened only when none exists and the object is marked
-                // destroyed, so a repeated Create reuses the handle.
-                if (m_TxVideoHandle == null && IsDestroyed == true)
-                {
-                    m_TxVideoHandle = ChannelCreate(TRANSCODER_MEDIA_TYPE_T.VIDEO);
-                    LogLib.LogManager.TCOutputDebugString("---------- STX Create Handle : " + (IntPtr)m_TxVideoHandle + "  ManagedThreadID : " + Thread.CurrentThread.ManagedThreadId);
-                }
-
-                if (m_VideoDecoderHandle == null)
-                {
-                    DEC_TYPE tempDecType = GetDecLibVideoCodecType(templocVideoFrame.m_nCodecType);
-
-                    // The first frame's bytes are copied into a native buffer and passed to the
-                    // decoder as extra data.
-                    byte* pVideoExtraData = (byte*)Module1.abi((uint)templocVideoFrame.nLength);
-                    Marshal.Copy(templocVideoFrame.m_btFrame, 0, new IntPtr(pVideoExtraData), templocVideoFrame.nLength);
-
-
-                    // 추가된 인자(m_nFourCC) 넘겨 줌.
-                    m_VideoDecoderHandle = Module1.DEC_CreateVideo(tempDecType // eDecType
-                                                                   , templocVideoFrame.m_nWidth
-                                                                   , templocVideoFrame.m_nHeight
-                                                                   , (int)m_nFourCC
-                                                                   , pVideoExtraData
-                                                                   , templocVideoFrame.nLength);
-                }
-
-                //[Step #2] 채널에 넘겨줄 input 포멧을 우선 정의 한다.
-                SetInputVideoParams(templocVideoFrame);
-
-                //[Step #3] 출력 포멧(resolution, codec type, bitrate, fps, gop 등등..)을 확인 한다.
-                LoadOutputParams(m_VideoQuality, m_inputConfiguration, bIsVertical);
-
-                //[Step #4] 확인된 포멧을 채널에 Setting 한다.
-                if (0 < SetInputParameter(m_TxVideoHandle))
-                {
-                    LogLib.LogManager.TCOutputDebugString("****** [STX Error]: Occured in Transcoder [SetInputParameter API]. ******");
-                    Monitor.Exit(STXLock);
-                    return -1;
-                }
-
-                if (0 < SetOutputParameter(m_TxVideoHandle))
-                {
-                    Monitor.Exit(STXLock);
-                    return -1;
-                }
-
-                //[Step #5] Encoder Setting(EDC library 직접 이용)
-                if (null == m_VideoEncoderHandle)
-                {
-                    int bRCLookAheadUsedI = 0;
-                    int bRCLookAheadUsedP = 0;
-
-                    // p8
-                    switch (((_OutputConfigure_*)m_outputConfiguration)->bRCLookAheadUsedI)
-                    {
-                        case 0:
-                            bRCLookAheadUsedI = 0;
-                            break;
-                        case 1:
-                            bRCLookAheadUsedI = 1;
-                            break;
-                        default:
-                            bRCLookAheadUsedI = 0;
-                            break;
-                    }
-
-                      // p8
-                    switch (((_OutputConfigure_*)m_outputConfiguration)->bRCLookAheadUsedP)
-                    {
-                        case 0:
-                            bRCLookAheadUsedP = 0;
-                            break;
-                        case 1:
-                            bRCLookAheadUsedP = 1;
-                            break;
-                        default:
-                            bRCLookAheadUsedP = 0;
-                            break;
-                    }
-
-
-                    // p8
-                    m_VideoEncoderHandle = Module1.XnsH264VideoEncoder_Create(((_OutputConfigure_*)m_outputConfiguration)->nWidth
-                                                                              , ((_OutputConfigure_*)m_outputConfiguration)->nHeight
-                                                                              , (((_OutputConfigure_*)m_outputConfiguration)->nBitRate * 1024) //kb 데이터 입력 시스템이 바침.
-                                                                              , bRCLookAheadUsedP  // Rate Control lookahead used 1-used, 0-not used
-                                                                              , ((_OutputConfigure_*)m_outputConfiguration)->nFrameRate
-                                                                              , ((_OutputConfigure_*)m_outputConfiguration)->nGopSize
-                                                                              , ToEecLibH264ProfileType((TRANSCODER_PROFILE)(((_OutputConfigure_*)m_outputConfiguration)->eH264Profile))
-                                                                              , bRCLookAheadUsedI);
-                }
-
-                //[Step #6] 이렇게 설정된 Input과 Output 포멧에 따라 Setting 된
-                //STX_Transcoder Library에 알려준다.
-                if (0 < TranscoderInit(m_TxVideoHandle))
-                {
-                    Monitor.Exit(STXLock);
-                    return -1;
-                }
-
-                if (0 < TranscoderStart(m_TxVideoHandle))
-                {
-                    Monitor.Exit(STXLock);
-                    return -1;
-                }
-
-                // Create decoding thread
-                m_bVideoDecodingThread = true;
-                Thread t = new Thread(DecodingThreadFunc);
-                VideoResizeThread = t;
-                t.Start();
-            }
-
-            // Reached even for non-video frames, where nothing was created, so audio input also
-            // clears IsDestroyed.
-            IsDestroyed = false;
-
-            Monitor.Exit(STXLock);
-
-            return 0;
         }
 
         unsafe private int SetInputAudioParams(AudioFrame audioFrame)

@@ -111,9 +111,16 @@ public class WrapperTests : IDisposable
     [Fact]
     public void NullFirstFrameIsRefused()
     {
+        Wrapper wrapper = NewWrapper(new List<VideoFrame>());
         MediaObj media = new MediaObj();
         media.m_lstFrame.Add(null);
-        Assert.Equal(-1, NewWrapper(new List<VideoFrame>()).InputMedia(media, TRANSCODER_PROFILE_TYPE.LOW));
+        Assert.Equal(-1, wrapper.InputMedia(media, TRANSCODER_PROFILE_TYPE.LOW));
+
+        // An empty MediaObj throws inside Create, which still lets go of its lock.
+        Assert.Throws<ArgumentOutOfRangeException>(() => wrapper.InputMedia(new MediaObj(), TRANSCODER_PROFILE_TYPE.LOW));
+        Thread destroy = new Thread(() => wrapper.Destroy()) { IsBackground = true };
+        destroy.Start();
+        Assert.True(destroy.Join(5000), "Destroy waits for the lock");
     }
 
     [Fact]
