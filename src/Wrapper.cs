@@ -261,8 +261,8 @@ namespace DllTranscoderWrapper
 
         unsafe private void ReleaseResources()
         {
-            // Timer, counter and native configurations are released only when no channel remains,
-            // because the static members are shared.
+            // Timer and counter are released only when no channel remains, because the static
+            // members are shared.
             if (m_nObjectCount == 0)
             {
                 // Stop measuring CPU usage timer
@@ -287,7 +287,11 @@ namespace DllTranscoderWrapper
                     }
                     perfCounterCPU = null;
                 }
+            }
 
+            // The native configurations are this instance's own, freed once its channel is gone.
+            if (m_TxVideoHandle == null)
+            {
                 if (m_inputConfiguration != null)
                 {
                     Module1.delete(m_inputConfiguration);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 using CommonLib;
 using ConvertLib;
@@ -59,6 +61,17 @@ public class WrapperTests : IDisposable
             media.m_lstFrame.Add(new VideoFrame { m_nWidth = width, m_nHeight = height, m_nCodecType = codec, m_btFrame = data, nLength = data.Length });
             Assert.Equal(0, wrapper.InputMedia(media, TRANSCODER_PROFILE_TYPE.LOW));
         }
+    }
+
+    // Reads a native pointer field of the wrapper; Mono's reflection gives such fields as null.
+    private static IntPtr NativeField(Wrapper wrapper, string name)
+    {
+        DynamicMethod read = new DynamicMethod("read", typeof(IntPtr), new[] { typeof(Wrapper) }, typeof(Wrapper), true);
+        ILGenerator il = read.GetILGenerator();
+        il.Emit(OpCodes.Ldarg_0);
+        il.Emit(OpCodes.Ldfld, typeof(Wrapper).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance));
+        il.Emit(OpCodes.Ret);
+        return (IntPtr)read.Invoke(null, new object[] { wrapper });
     }
 
     private static void WaitFor(List<VideoFrame> received, int count)
@@ -170,6 +183,12 @@ public class WrapperTests : IDisposable
         Feed(wrapper, video, 176, 144, CODEC_TYPE.CODEC_TYPE_H264, Guid.NewGuid());
         WaitFor(received, 1);
         Assert.Equal(FRAME_TYPE.FRAME_TYPE_I, received[0].m_eFrameType);
+
+        // A wrapper disposed while this channel lives still frees its own native configurations.
+        Wrapper idle = new Wrapper();
+        idle.Dispose();
+        Assert.Equal(IntPtr.Zero, NativeField(idle, "m_inputConfiguration"));
+        Assert.Equal(IntPtr.Zero, NativeField(idle, "m_outputConfiguration"));
     }
 
     [Fact]
