@@ -85,8 +85,7 @@ namespace DllTranscoderWrapper
             // Admission test: the load already used plus one more session's average share must
             // stay under the limit, checked for CPU and for memory.
             long nCPU = m_nCurrCpuUsage;
-            // GetMemoryUsage returns -1 on failure, which lowers the sum and can let the memory
-            // test pass.
+            // GetMemoryUsage returns -1 on failure, and the memory test then refuses.
             long nMemory = GetMemoryUsage();
             bool mem_available = false;
             bool cpu_available = false;
@@ -123,7 +122,7 @@ namespace DllTranscoderWrapper
             {
                 cpu_available = false;
             }
-            if (m_nAvgMemIncrement + nMemory < nMaxMemPercentage)
+            if (nMemory >= 0 && m_nAvgMemIncrement + nMemory < nMaxMemPercentage)
             {
                 mem_available = true;
             }
@@ -198,9 +197,8 @@ namespace DllTranscoderWrapper
                         m_VideoEncoderHandle = (void*)0;
                         IsDestroyed = true;
 
-                        // The decrement is not atomic and only STXLock guards it, but that lock is
-                        // per instance while the counter is static.
-                        m_nObjectCount--;
+                        // The counter is static while STXLock is per instance, so it changes atomically.
+                        Interlocked.Decrement(ref m_nObjectCount);
                     }
                 }
 
@@ -371,7 +369,7 @@ namespace DllTranscoderWrapper
                 }
 
                 {
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
                     using (ManagementObjectCollection collection = searcher.Get())
                     {
                         foreach (ManagementObject obj in collection)
@@ -380,7 +378,6 @@ namespace DllTranscoderWrapper
                             TotalMemory = long.Parse(obj["TotalVisibleMemorySize"].ToString());
                         }
                     }
-                    searcher.Dispose();
                 }
 
                 // Private bytes in KB against total visible memory, which WMI reports in KB.
@@ -492,7 +489,7 @@ namespace DllTranscoderWrapper
                     // Destroy lowers it again.
                     if (_handle != (void*)0)
                     {
-                        m_nObjectCount++;
+                        Interlocked.Increment(ref m_nObjectCount);
                     }
                 }
             }
