@@ -192,9 +192,9 @@ namespace DllTranscoderWrapper
                         m_TxVideoHandle = null;
 
                         Module1.DEC_Release(m_VideoDecoderHandle);
-                        m_VideoDecoderHandle = (void*)0;
+                        m_VideoDecoderHandle = null;
                         Module1.XnsH264VideoEncoder_Release(m_VideoEncoderHandle);
-                        m_VideoEncoderHandle = (void*)0;
+                        m_VideoEncoderHandle = null;
                         IsDestroyed = true;
 
                         // The counter is static while STXLock is per instance, so it changes atomically.
@@ -293,12 +293,12 @@ namespace DllTranscoderWrapper
                 if (m_inputConfiguration != null)
                 {
                     Module1.delete(m_inputConfiguration);
-                    m_inputConfiguration = (_InputConfigure_*)0;
+                    m_inputConfiguration = null;
                 }
                 if (m_outputConfiguration != null)
                 {
                     Module1.delete(m_outputConfiguration);
-                    m_outputConfiguration = (_OutputConfigure_*)0;
+                    m_outputConfiguration = null;
                 }
             }
         }
@@ -487,7 +487,7 @@ namespace DllTranscoderWrapper
 
                     // The shared channel count rises only when a handle is actually created.
                     // Destroy lowers it again.
-                    if (_handle != (void*)0)
+                    if (_handle != null)
                     {
                         Interlocked.Increment(ref m_nObjectCount);
                     }
@@ -531,7 +531,7 @@ namespace DllTranscoderWrapper
 
                     // Portrait input, with height greater than width, selects the vertical output
                     // layout.
-                    bool bIsVertical = (templocVideoFrame.m_nWidth < templocVideoFrame.m_nHeight ? true : false);
+                    bool bIsVertical = templocVideoFrame.m_nWidth < templocVideoFrame.m_nHeight;
 
                     // A new channel is opened only when none exists and the object is marked
                     // destroyed, so a repeated Create reuses the handle.
@@ -585,7 +585,7 @@ namespace DllTranscoderWrapper
                         int bRCLookAheadUsedP = 0;
 
                         // p8
-                        switch (((_OutputConfigure_*)m_outputConfiguration)->bRCLookAheadUsedI)
+                        switch (m_outputConfiguration->bRCLookAheadUsedI)
                         {
                             case 0:
                                 bRCLookAheadUsedI = 0;
@@ -599,7 +599,7 @@ namespace DllTranscoderWrapper
                         }
 
                           // p8
-                        switch (((_OutputConfigure_*)m_outputConfiguration)->bRCLookAheadUsedP)
+                        switch (m_outputConfiguration->bRCLookAheadUsedP)
                         {
                             case 0:
                                 bRCLookAheadUsedP = 0;
@@ -614,13 +614,13 @@ namespace DllTranscoderWrapper
 
 
                         // p8
-                        m_VideoEncoderHandle = Module1.XnsH264VideoEncoder_Create(((_OutputConfigure_*)m_outputConfiguration)->nWidth
-                                                                                  , ((_OutputConfigure_*)m_outputConfiguration)->nHeight
-                                                                                  , (((_OutputConfigure_*)m_outputConfiguration)->nBitRate * 1024) //kb 데이터 입력 시스템이 바침.
+                        m_VideoEncoderHandle = Module1.XnsH264VideoEncoder_Create(m_outputConfiguration->nWidth
+                                                                                  , m_outputConfiguration->nHeight
+                                                                                  , m_outputConfiguration->nBitRate * 1024 //kb 데이터 입력 시스템이 바침.
                                                                                   , bRCLookAheadUsedP  // Rate Control lookahead used 1-used, 0-not used
-                                                                                  , ((_OutputConfigure_*)m_outputConfiguration)->nFrameRate
-                                                                                  , ((_OutputConfigure_*)m_outputConfiguration)->nGopSize
-                                                                                  , ToEecLibH264ProfileType((TRANSCODER_PROFILE)(((_OutputConfigure_*)m_outputConfiguration)->eH264Profile))
+                                                                                  , m_outputConfiguration->nFrameRate
+                                                                                  , m_outputConfiguration->nGopSize
+                                                                                  , ToEecLibH264ProfileType(m_outputConfiguration->eH264Profile)
                                                                                   , bRCLookAheadUsedI);
                     }
 
@@ -786,14 +786,14 @@ namespace DllTranscoderWrapper
                     ret = 0;
                     break;
                 // Main Profile
-                case (TRANSCODER_PROFILE.MAIN):
+                case TRANSCODER_PROFILE.MAIN:
                     ret = 1;
                     break;
                 // High Profiles
-                case (TRANSCODER_PROFILE.PROFILE_HIGH):
+                case TRANSCODER_PROFILE.PROFILE_HIGH:
                     ret = 2;
                     break;
-                case (TRANSCODER_PROFILE.PROFILE_HIGH_10):
+                case TRANSCODER_PROFILE.PROFILE_HIGH_10:
                     ret = 2;
                     break;
                 // High 4:2:2 Profile
