@@ -133,22 +133,22 @@ namespace DllTranscoderWrapper
 
             if (cpu_available == true && mem_available == true)
             {
-                LogManager.TCOutputDebugString(String.Format("---- Transcoder Serviceable\n" +
+                LogManager.TCOutputDebugString("---- Transcoder Serviceable\n" +
                     "Process Resource Usage Check >>\n" +
                     "CPU : " + nCPU + "%, " +
                     "CPU(Increment Avg.) : " + m_nAvgCpuIncrement + "%\n" +
                     "Memory : " + nMemory + "%, " +
-                    "Avg Incr. Memory(Increment Avg.) : " + m_nAvgMemIncrement + "% -----"));
+                    "Avg Incr. Memory(Increment Avg.) : " + m_nAvgMemIncrement + "% -----");
                 m_bSkipTranscoding = false;
                 return true;
             }
 
-            LogManager.TCOutputDebugString(String.Format("---- Transcoder No Serviceable\n" +
+            LogManager.TCOutputDebugString("---- Transcoder No Serviceable\n" +
                 "Process Resource Usage Check >>\n" +
                 "CPU : " + nCPU + "%, " +
                 "CPU(Increment Avg.) : " + m_nAvgCpuIncrement + "%\n" +
                 "Memory : " + nMemory + "%, " +
-                "Avg Incr. Memory(Increment Avg.) : " + m_nAvgMemIncrement + "% -----"));
+                "Avg Incr. Memory(Increment Avg.) : " + m_nAvgMemIncrement + "% -----");
             // Recorded per instance so IsSkipTranscoding reports the outcome of the most recent
             // admission check on this object.
             m_bSkipTranscoding = true;
@@ -354,49 +354,31 @@ namespace DllTranscoderWrapper
          */
         private long GetMemoryUsage()
         {
-            bool isSucceed  = false;
-            long result = (-1);
             long TotalMemory = -1;
 
             try
             {
                 long usage_kb;
+                using (Process proc = Process.GetCurrentProcess())
                 {
-                    using (Process proc = Process.GetCurrentProcess())
-                    {
-                        usage_kb = Convert.ToInt64(proc.PrivateMemorySize64) / (1024); //KB
-                    }
+                    usage_kb = proc.PrivateMemorySize64 / 1024; //KB
                 }
 
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using (ManagementObjectCollection collection = searcher.Get())
                 {
-                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
-                    using (ManagementObjectCollection collection = searcher.Get())
+                    foreach (ManagementObject obj in collection)
                     {
-                        foreach (ManagementObject obj in collection)
-                        {
-                            // Keeps the value from the last row returned.
-                            TotalMemory = long.Parse(obj["TotalVisibleMemorySize"].ToString());
-                        }
+                        // Keeps the value from the last row returned.
+                        TotalMemory = long.Parse(obj["TotalVisibleMemorySize"].ToString());
                     }
                 }
 
                 // Private bytes in KB against total visible memory, which WMI reports in KB.
                 // Example: 2,000,000 KB of 16,000,000 KB gives 12 percent.
-                result = (usage_kb * 100) / TotalMemory;
-
-                isSucceed = true;
+                return (usage_kb * 100) / TotalMemory;
             }
             catch (Exception)
-            {
-                result = -1;
-                isSucceed = false;
-            }
-            
-            if (isSucceed)
-            {
-                return result;
-            }
-            else
             {
                 return -1;
             }
@@ -408,8 +390,6 @@ namespace DllTranscoderWrapper
         /// </summary>
         private static void measureCpuUsageTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            Exception exception = null;
-
             try
             {
                 if (perfCounterCPU != null)
@@ -437,9 +417,7 @@ namespace DllTranscoderWrapper
             }
             catch (Exception ex)
             {
-                exception = ex;
-                object[] args = new object[0];
-                LogLib.LogManager.TCOutputDebugString(String.Format("[Transcoder.Wrapper] Fail to get CPU Usage - " + exception.Message, args));
+                LogLib.LogManager.TCOutputDebugString("[Transcoder.Wrapper] Fail to get CPU Usage - " + ex.Message);
             }
         }
 
@@ -515,7 +493,7 @@ namespace DllTranscoderWrapper
                 // decoder's initial parameters.
                 if (null == MedObj.m_lstFrame[0])
                 {
-                    LogLib.LogManager.TCOutputDebugString(String.Format("****** [STX Error] : Frame = NULL"));
+                    LogLib.LogManager.TCOutputDebugString("****** [STX Error] : Frame = NULL");
                     return -1;
                 }
 
@@ -638,9 +616,8 @@ namespace DllTranscoderWrapper
 
                     // Create decoding thread
                     m_bVideoDecodingThread = true;
-                    Thread t = new Thread(DecodingThreadFunc);
-                    VideoResizeThread = t;
-                    t.Start();
+                    VideoResizeThread = new Thread(DecodingThreadFunc);
+                    VideoResizeThread.Start();
                 }
 
                 // Reached even for non-video frames, where nothing was created, so audio input also
@@ -710,8 +687,7 @@ namespace DllTranscoderWrapper
 
         private void PrintConsoleExceptionLog(Exception ex)
         {
-            object[] args = new object[0];
-            LogLib.LogManager.TCOutputDebugString(string.Format("****** [STX Error]: Exception^ Occured in Transcoder/Dasher. Please Try again ****** ", args));
+            LogLib.LogManager.TCOutputDebugString("****** [STX Error]: Exception^ Occured in Transcoder/Dasher. Please Try again ****** ");
             LogLib.LogManager.TCOutputDebugString("****** [STX Error Message]: " + ex.Message);
             LogLib.LogManager.TCOutputDebugString("****** [STX Error Source]: " + ex.Source);
             LogLib.LogManager.TCOutputDebugString("****** [STX Error StackTrace]: " + ex.StackTrace);
