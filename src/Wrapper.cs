@@ -653,14 +653,12 @@ namespace DllTranscoderWrapper
                      || mgCodecType == CODEC_TYPE.CODEC_TYPE_MPEG4P2_E
                      || mgCodecType == CODEC_TYPE.CODEC_TYPE_MPEG4P2_O) // VIDEO_CODEC_TYPE_MPEG4
             { tcCodecType = CodecType.VIDEO_CODEC_TYPE_MPEG4; }
+            else if (mgCodecType == CODEC_TYPE.CODEC_TYPE_MPEG4P2_J)
+            { tcCodecType = CodecType.VIDEO_CODEC_TYPE_MPEG2; }
             else
             {
-                // Unmapped codecs become CodecType 1 for MPEG4P2_J and -1 for every other type.
-                int iTempCodecType = 1;
-                if (mgCodecType != CODEC_TYPE.CODEC_TYPE_MPEG4P2_J)
-                { iTempCodecType = -iTempCodecType; }
-
-                tcCodecType = (CodecType)iTempCodecType;
+                // Every other codec, MPEG2 included, is unmapped and becomes -1.
+                tcCodecType = (CodecType)(-1);
             }
 
             return tcCodecType;
