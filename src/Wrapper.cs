@@ -267,22 +267,13 @@ namespace DllTranscoderWrapper
                 if (measureCpuUsageTimer != null)
                 {
                     measureCpuUsageTimer.Stop();
-
-                    // A second null check after Stop. The field stays non-null between the two
-                    // checks unless another thread clears it.
-                    if (measureCpuUsageTimer != null)
-                    {
-                        measureCpuUsageTimer.Dispose();
-                    }
+                    measureCpuUsageTimer.Dispose();
                     measureCpuUsageTimer = null;
                 }
 
                 if (perfCounterCPU != null)
                 {
-                    if (perfCounterCPU != null)
-                    {
-                        perfCounterCPU.Dispose();
-                    }
+                    perfCounterCPU.Dispose();
                     perfCounterCPU = null;
                 }
             }
@@ -562,7 +553,6 @@ namespace DllTranscoderWrapper
                         int bRCLookAheadUsedI = 0;
                         int bRCLookAheadUsedP = 0;
 
-                        // p8
                         switch (m_outputConfiguration->bRCLookAheadUsedI)
                         {
                             case 0:
@@ -576,7 +566,6 @@ namespace DllTranscoderWrapper
                                 break;
                         }
 
-                          // p8
                         switch (m_outputConfiguration->bRCLookAheadUsedP)
                         {
                             case 0:
@@ -591,7 +580,6 @@ namespace DllTranscoderWrapper
                         }
 
 
-                        // p8
                         m_VideoEncoderHandle = Module1.XnsH264VideoEncoder_Create(m_outputConfiguration->nWidth
                                                                                   , m_outputConfiguration->nHeight
                                                                                   , m_outputConfiguration->nBitRate * 1024 //kb 데이터 입력 시스템이 바침.
