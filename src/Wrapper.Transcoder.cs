@@ -17,8 +17,8 @@ namespace DllTranscoderWrapper
             m_qInputMedia = new Queue<MediaObj>();
             m_hDecoderLock = new Object();
             m_btMakeFrame = new byte[1024 * 1024];
-            m_inputConfiguration = (_InputConfigure_*)Module1.abi((uint)sizeof(_InputConfigure_));
-            m_outputConfiguration = (_OutputConfigure_*)Module1.abi((uint)sizeof(_OutputConfigure_));
+            m_inputConfiguration = (_InputConfigure_*)Module1.@new((uint)sizeof(_InputConfigure_));
+            m_outputConfiguration = (_OutputConfigure_*)Module1.@new((uint)sizeof(_OutputConfigure_));
             OnLogSink = new Dele_OnTCLog(OnLog);
 
             // No channel is open yet, so the first InputMedia runs Create.

@@ -516,7 +516,7 @@ namespace DllTranscoderWrapper
 
                         // The first frame's bytes are copied into a native buffer and passed to the
                         // decoder as extra data.
-                        byte* pVideoExtraData = (byte*)Module1.abi((uint)templocVideoFrame.nLength);
+                        byte* pVideoExtraData = (byte*)Module1.@new((uint)templocVideoFrame.nLength);
                         Marshal.Copy(templocVideoFrame.m_btFrame, 0, new IntPtr(pVideoExtraData), templocVideoFrame.nLength);
 
 

@@ -1,11 +1,11 @@
-// Stands in for the C runtime's new and delete (abi / delete), for Windows' SetProcessWorkingSetSize,
+// Stands in for the C runtime's operator new and delete, for Windows' SetProcessWorkingSetSize,
 // and for the native handles that the STX, DEC and Xns libraries hand out.
 using System;
 using System.Runtime.InteropServices;
 
 public static unsafe partial class Module1
 {
-    public static void* abi(uint size)
+    public static void* @new(uint size)
     {
         IntPtr memory = Marshal.AllocHGlobal((int)size);
         for (uint i = 0; i < size; ++i)
